@@ -6,6 +6,14 @@ using System.Web.SessionState;
 
 namespace ProxyService
 {
+    public class Global : HttpApplication
+    {
+        protected void Application_Start(object sender, EventArgs e)
+        {
+            Logger.createEventLog();
+        }
+    }
+
     public static class Logger
     {
         private static readonly string EVENT_SOURCE = "RIA Proxy Service";
