@@ -32,7 +32,6 @@ namespace ProxyService.Request
             {
                 byte[] buffer = Encoding.ASCII.GetBytes(CopyFormParametersToString(ClientRequest.Form));
 
-                serverRequest.ContentLength = buffer.Length;
                 serverRequest.ContentType = "application/x-www-form-urlencoded";
 
                 using (Stream stream = serverRequest.GetRequestStream())
