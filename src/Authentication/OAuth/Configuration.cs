@@ -69,12 +69,12 @@ namespace ProxyService.Authentication.OAuth
         }
         public string LoginSuccessURL
         {
-            get { return this.getProperty("logout_success_url", true); }
+            get { return this.getProperty("login_success_url", true); }
         }
 
         public string LoginFailureURL
         {
-            get { return this.getProperty("logout_success_url", true); }
+            get { return this.getProperty("login_failure_url", true); }
         }
 
         public string LogoutSuccessURL

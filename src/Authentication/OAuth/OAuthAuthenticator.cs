@@ -78,11 +78,13 @@ namespace ProxyService.Authentication.OAuth
             if (String.Compare(OAuthConfiguration.LoginPath, clientRequest.PathInfo, true) == 0)
             {
                 Login(clientRequest, clientResponse);
+                clientResponse.End();
                 return;
             }
             else if (String.Compare(OAuthConfiguration.LogoutPath, clientRequest.PathInfo, true) == 0)
             {
                 Logout(clientResponse);
+                clientResponse.End();
                 return;
             }
             //Initialize the cached token... thus a simple call to ApplicationScopedTokenCache will initialize the token..
