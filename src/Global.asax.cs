@@ -56,7 +56,7 @@ namespace ProxyService
         public static void Fatal(string value)
         {
             System.Diagnostics.EventLog.WriteEntry(
-                EVENT_SOURCE, value, System.Diagnostics.EventLogEntryType.FailureAudit, EVENT_ID);
+                EVENT_SOURCE, value, System.Diagnostics.EventLogEntryType.Error, EVENT_ID);
         }
 
         public static void createEventLog()

@@ -73,7 +73,7 @@ namespace ProxyService
                         webEx.StackTrace,
                         "Url: " + url
                     });
-                    SendError(500, "An error occurred in proxy while processing. " + webEx.ToString(), webEx.StackTrace);
+                    SendError(500, "An error occurred in proxy while processing.");
                 }
                 else
                 {
@@ -100,8 +100,8 @@ namespace ProxyService
             }
             catch (Exception ex)
             {
-                Logger.Error("An error occurred in proxy while processing.\n" + ex.Message);
-                SendError(500, "An error occurred in proxy while processing. " + ex.ToString(), ex.StackTrace);
+                Logger.Error("An error occurred in proxy while processing.\n" + ex.ToString());
+                SendError(500, "An error occurred in proxy while processing.");
                 return;
             }
             finally
@@ -128,7 +128,6 @@ namespace ProxyService
                 HttpCookie clientCookie = new HttpCookie(cookie.Name, cookie.Value)
                 {
                     Expires = cookie.Expires,
-                    Domain = cookie.Domain,
                     Path = cookie.Path
                 };
                 _clientResponse.Cookies.Add(clientCookie);
@@ -202,7 +201,7 @@ namespace ProxyService
             string result = "";
             foreach (var v in headerCollection)
             {
-                result += v;
+                result += v + ": " + headerCollection[(string)v] + Environment.NewLine;
             }
             return result;
         }

@@ -72,14 +72,18 @@ namespace ProxyService.Request
         {
             byte[] buffer = new byte[1024];
 
-            Stream requestStreamToServer = serverRequest.GetRequestStream();
-            Stream requestStreamFromClient = ClientRequest.InputStream;
+            serverRequest.ContentType = ClientRequest.ContentType;
 
-            int read = 0;
-
-            while ((read = requestStreamFromClient.Read(buffer, 0, buffer.Length)) > 0)
+            using (Stream requestStreamToServer = serverRequest.GetRequestStream())
             {
-                requestStreamToServer.Write(buffer, 0, read);
+                Stream requestStreamFromClient = ClientRequest.InputStream;
+
+                int read = 0;
+
+                while ((read = requestStreamFromClient.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    requestStreamToServer.Write(buffer, 0, read);
+                }
             }
         }
     }

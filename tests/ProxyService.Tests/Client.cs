@@ -28,6 +28,7 @@ namespace ProxyService.Tests
         }
 
         public Stream Body { get; set; } = new MemoryStream();
+        public override string ContentType { get; set; } = "";
 
         public override string HttpMethod
         {

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web;
+using System.Web.Script.Serialization;
 using ProxyService.Authentication;
 using ProxyService.Authentication.Basic;
 using ProxyService.Authentication.OAuth;
@@ -66,7 +67,7 @@ namespace ProxyService.Tests
 
         [Theory]
         [InlineData(true, "content-type: application/x-www-form-urlencoded\ncredential: session\nbody: a=1&b=x+y\n")]
-        [InlineData(false, "credential: session\nbody: a=1&b=x y&url=zzz\n")]
+        [InlineData(false, "content-type: text/plain\ncredential: session\nbody: a=1&b=x y&url=zzz\n")]
         public void PostRelaysFormWithoutUrlFieldAndOtherBodiesAsTheyAre(bool isForm, string expected)
         {
             this._settings["token_url"] = this._upstream.BaseUrl;
@@ -78,6 +79,7 @@ namespace ProxyService.Tests
             else
             {
                 client.Body = new MemoryStream(Encoding.UTF8.GetBytes("a=1&b=x y&url=zzz"));
+                client.ContentType = "text/plain";
             }
 
             var response = this.Relay(client, r => new TokenAuthenticator(this._settings));
@@ -104,20 +106,24 @@ namespace ProxyService.Tests
         }
 
         [Theory]
-        [InlineData(true, 401, "  Unauthorized: no valid credential  ")]
-        [InlineData(false, 500, "An error occurred in proxy while processing. ")]
-        public void UpstreamErrorsAreRelayed(bool reachable, int status, string message)
+        [InlineData("reachable", 401, "  Unauthorized: no valid credential  ")]
+        [InlineData("unreachable", 500, "An error occurred in proxy while processing.")]
+        [InlineData("no token", 500, "An error occurred in proxy while processing.")]
+        public void UpstreamErrorsAreRelayedAndProxyErrorsNotDetailed(string upstream, int status, string message)
         {
-            if (!reachable)
+            if (upstream == "unreachable")
             {
                 this._settings["trusted.base.url"] = "http://127.0.0.1:" + FreePort() + "/";
             }
+            // The token service's path answers with the stub's open page, which is no token.
+            this._settings["token_url"] = this._upstream.BaseUrl + "public";
 
             var response = this.Relay(
-                new ClientRequest("GET", this._settings["trusted.base.url"] + "app/x"), r => new OpenAuthentication());
+                new ClientRequest("GET", this._settings["trusted.base.url"] + "app/x"),
+                r => upstream == "no token" ? (IAuthenticator)new TokenAuthenticator(this._settings) : new OpenAuthentication());
 
             Assert.Equal(status, response.StatusCode);
-            Assert.StartsWith(message, response.Body);
+            Assert.Equal(message, status == 500 ? response.Body : response.Body.Substring(0, message.Length));
         }
 
         [Fact]
@@ -134,6 +140,7 @@ namespace ProxyService.Tests
         public void OAuth2SendsTheApplicationTokenAndRefreshesItOn401()
         {
             this._upstream.Lifetime = TimeSpan.FromSeconds(1);
+            this._upstream.Password = this._settings["anonymous_password"] = "anonymous&secret=+%";
             var client = this.Get("app/x");
 
             Assert.Contains("credential: bearer\n", this.Relay(client, r => this.OAuth(client, r)).Body);
@@ -144,10 +151,22 @@ namespace ProxyService.Tests
             Assert.Contains("credential: bearer\n", response.Body);
         }
 
+        [Fact]
+        public void OAuth2TokenWithoutRefreshTokenIsRead()
+        {
+            var json = new JavaScriptSerializer();
+            json.RegisterConverters(new[] { new TokenJSConverter() });
+
+            var token = json.Deserialize<AccessToken>("{\"access_token\":\"t1\",\"token_type\":\"Bearer\",\"expires_in\":60}");
+
+            Assert.Equal("t1", token.Token);
+            Assert.Null(token.RefreshToken);
+        }
+
         [Theory]
-        [InlineData(null, null, 302, "{B}oauth/authorize?response_type=code&")]
-        [InlineData("access_denied", null, 401, "access_denied")]
-        [InlineData("access_denied", "http://failed/", 302, "http://failed/?error=access_denied")]
+        [InlineData(null, null, 302, "{B}oauth/authorize?response_type=code&client_id=proxy-client&state=auth")]
+        [InlineData("access_denied&more", null, 401, "access_denied&amp;more")]
+        [InlineData("access_denied&more", "http://failed/", 302, "http://failed/?error=access_denied%26more")]
         public void OAuth2LoginRedirectsToTheServerOrAnswersItsError(string error, string failureUrl, int status, string answer)
         {
             this._settings["login_failure_url"] = failureUrl;
@@ -160,7 +179,7 @@ namespace ProxyService.Tests
 
             Assert.True(response.Ended);
             Assert.Equal(status, response.StatusCode);
-            Assert.StartsWith(this.Fill(answer), status == 302 ? response.AddedHeaders["Location"] : response.Body);
+            Assert.Equal(this.Fill(answer), status == 302 ? response.AddedHeaders["Location"] : response.Body);
         }
 
         [Fact]
@@ -198,6 +217,7 @@ namespace ProxyService.Tests
             this._settings["token_url"] = this._upstream.BaseUrl;
             var first = this.Relay(this.Get("app/x"), r => new TokenAuthenticator(this._settings));
             Assert.Contains("credential: session\n", first.Body);
+            Assert.Null(first.Cookies["upstream"].Domain);
             Assert.Equal(32, first.Cookies[TokenAuthenticator.SESSION_COOKIE_NAME].Value.Length);
 
             var again = this.Get("app/x");

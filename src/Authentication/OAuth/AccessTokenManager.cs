@@ -1,4 +1,5 @@
 using System.Text;
+using System.Web;
 using System.Web.Script.Serialization;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
@@ -64,7 +65,8 @@ namespace ProxyService.Authentication.OAuth
         {
             var sb = new StringBuilder();
             sb.AppendFormat("{0}={1}&{2}={3}&{4}={5}&{6}={7}&{8}={9}",
-                 GRANT_TYPE, GRANT_TYPE_PASSWORD, CLIENT_ID, _config.ClientUsername, CLIENT_SECRET, _config.ClientPassword, USERNAME, _config.PublicUsername, PASSWORD, _config.PublicPassword);
+                 GRANT_TYPE, GRANT_TYPE_PASSWORD, CLIENT_ID, HttpUtility.UrlEncode(_config.ClientUsername), CLIENT_SECRET, HttpUtility.UrlEncode(_config.ClientPassword),
+                 USERNAME, HttpUtility.UrlEncode(_config.PublicUsername), PASSWORD, HttpUtility.UrlEncode(_config.PublicPassword));
 
             return FetchAuthorizationToken(sb);
         }
@@ -77,7 +79,8 @@ namespace ProxyService.Authentication.OAuth
         {
             var sb = new StringBuilder();
             sb.AppendFormat("{0}={1}&{2}={3}&{4}={5}&{6}={7}&{8}={9}",
-                 GRANT_TYPE, GRANT_TYPE_AUTH_CODE, CODE, code, REDIRECT_URL, _config.AuthorizationRedirectURL, CLIENT_ID, CLIENT_USERNAME, CLIENT_SECRET, CLIENT_PASSWORD);
+                 GRANT_TYPE, GRANT_TYPE_AUTH_CODE, CODE, HttpUtility.UrlEncode(code), REDIRECT_URL, HttpUtility.UrlEncode(_config.AuthorizationRedirectURL),
+                 CLIENT_ID, HttpUtility.UrlEncode(CLIENT_USERNAME), CLIENT_SECRET, HttpUtility.UrlEncode(CLIENT_PASSWORD));
 
             return FetchAuthorizationToken(sb);
         }
@@ -90,7 +93,8 @@ namespace ProxyService.Authentication.OAuth
         {
             var sb = new StringBuilder();
             sb.AppendFormat("{0}={1}&{2}={3}&{4}={5}&{6}={7}",
-                 GRANT_TYPE, GRANT_TYPE_REFRESH, CLIENT_ID, CLIENT_USERNAME, CLIENT_SECRET, CLIENT_PASSWORD, REFRESH_TOKEN, refreshtoken.RefreshToken);
+                 GRANT_TYPE, GRANT_TYPE_REFRESH, CLIENT_ID, HttpUtility.UrlEncode(CLIENT_USERNAME), CLIENT_SECRET, HttpUtility.UrlEncode(CLIENT_PASSWORD),
+                 REFRESH_TOKEN, HttpUtility.UrlEncode(refreshtoken.RefreshToken));
 
             return FetchAuthorizationToken(sb);
         }
@@ -102,8 +106,8 @@ namespace ProxyService.Authentication.OAuth
             if (authURL == null)
             {
                 var sb = new StringBuilder();
-                sb.AppendFormat("{0}={1}&{2}={3}&{4}={5}&{6}={7}&{8}={9}",
-                    RESPONSE_TYPE, CODE, REDIRECT_URL, AUTH_SERVERURL, CLIENT_ID, CLIENT_USERNAME, CLIENT_SECRET, CLIENT_PASSWORD, STATE, "auth");
+                sb.AppendFormat("{0}={1}&{2}={3}&{4}={5}",
+                    RESPONSE_TYPE, CODE, CLIENT_ID, HttpUtility.UrlEncode(CLIENT_USERNAME), STATE, "auth");
                 authURL = AUTH_SERVERURL + "?" + sb.ToString();
             }
             return authURL;
@@ -132,8 +136,10 @@ namespace ProxyService.Authentication.OAuth
             byte[] bytes = data.GetBytes(sb.ToString());
             request.ContentLength = bytes.Length;
 
-            var stream = request.GetRequestStream();
-            stream.Write(bytes, 0, bytes.Length);
+            using (var stream = request.GetRequestStream())
+            {
+                stream.Write(bytes, 0, bytes.Length);
+            }
 
             using (var resp = request.GetResponse())
             {

@@ -17,12 +17,14 @@ namespace ProxyService.Authentication.OAuth
         /// <param name="token"></param>
         /// <param name="expires"></param>
         /// <param name="refresh"></param>
-        public AccessTokenValidation(string token, string expires, string refresh, string type)
+        /// <param name="accessToken"></param>
+        public AccessTokenValidation(string token, string expires, string refresh, string type, AccessToken accessToken)
         {
             _scope = token;
             _expire = expires;
             _clientID = refresh;
             _type = type;
+            _accessToken = accessToken;
         }
 
         public string Scope

@@ -59,6 +59,7 @@ namespace ProxyService.Authentication.OAuth
                 //if the token is expired then Try to refresh the token and try the same request once again!
                 if (exception.Response != null && ((HttpWebResponse)exception.Response).StatusCode == HttpStatusCode.Unauthorized)
                 {
+                    exception.Response.Close();
                     serverRequest = request.CreateServerRequest(url);
                     RefreshAuthenticationToken();
                     Authenticate(serverRequest);
@@ -136,7 +137,7 @@ namespace ProxyService.Authentication.OAuth
             {
                 if (OAuthConfiguration.LoginFailureURL != null)
                 {
-                    var failureURL = OAuthConfiguration.LoginFailureURL + "?error=" + error;
+                    var failureURL = OAuthConfiguration.LoginFailureURL + "?error=" + HttpUtility.UrlEncode(error);
                     Response.AddHeader(LOCATION, failureURL);
                     Response.StatusCode = (int)HttpStatusCode.Redirect;
                     return;
@@ -144,7 +145,7 @@ namespace ProxyService.Authentication.OAuth
                 else
                 {
                     Response.StatusCode = (int)HttpStatusCode.Unauthorized;
-                    Response.Write(error);
+                    Response.Write(HttpUtility.HtmlEncode(error));
                     return;
                 }
 

@@ -30,13 +30,13 @@ namespace ProxyService.Authentication.OAuth
             if (dictionary == null)
                 throw new ArgumentNullException("dictionary");
 
-            if (type == typeof(AccessToken) && dictionary.ContainsKey("refresh_token"))
+            if (type == typeof(AccessToken) && dictionary.ContainsKey("access_token"))
             {
-                return new AccessToken(dictionary["access_token"].ToString(),dictionary["expires_in"].ToString(),dictionary["refresh_token"].ToString(),dictionary["token_type"].ToString());
+                return new AccessToken(dictionary["access_token"].ToString(),dictionary["expires_in"].ToString(),dictionary.ContainsKey("refresh_token") ? dictionary["refresh_token"].ToString() : null,dictionary["token_type"].ToString());
             }
             if (type == typeof(AccessTokenError) && dictionary.ContainsKey("error"))
             {
-                return new AccessTokenError(dictionary["error"].ToString(), dictionary["error_description"].ToString());
+                return new AccessTokenError(dictionary["error"].ToString(), dictionary.ContainsKey("error_description") ? dictionary["error_description"].ToString() : null);
             }
             if (type == typeof(AccessTokenValidation))
             {

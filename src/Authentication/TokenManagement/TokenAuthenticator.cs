@@ -82,6 +82,7 @@ namespace ProxyService.Authentication.TokenManagement
                 {
                     // Token is expired so request a new token and re-send request.
                     Logger.Warn("Getting new token from authentication server as it has timed out");
+                    errorResponse.Close();
                     return AcquireNewTokenAndResendRequest(request, uri);
                 }
                 else
