@@ -36,9 +36,9 @@ namespace ProxyService
         {
             var sb = new System.Text.StringBuilder();
 
-            foreach (string i in values)
+            foreach (string value in values)
             {
-                sb.Append(i);
+                sb.Append(value);
                 sb.Append(Environment.NewLine);
                 sb.Append(Environment.NewLine);
             }

@@ -77,12 +77,12 @@ namespace ProxyService
                 }
                 else
                 {
-                    var response2 = (HttpWebResponse) webEx.Response;
+                    var errorResponse = (HttpWebResponse) webEx.Response;
 
                     string responseMessage;
 
                     using (var responseStream =
-                        new StreamReader(response2.GetResponseStream(), System.Text.Encoding.UTF8))
+                        new StreamReader(errorResponse.GetResponseStream(), System.Text.Encoding.UTF8))
                     {
                         responseMessage = responseStream.ReadToEnd();
                     }
@@ -90,11 +90,11 @@ namespace ProxyService
                     Logger.Error(new[]
                     {
                         webEx.Message,
-                        this.ConvertHeadersArrayToString(response2.Headers),
+                        this.ConvertHeadersArrayToString(errorResponse.Headers),
                         "Url: " + url, responseMessage
                     });
-                    SendError((int) response2.StatusCode,
-                        "  " + responseMessage + "  " + webEx.Message + "  " + response2.Headers.ToString());
+                    SendError((int) errorResponse.StatusCode,
+                        "  " + responseMessage + "  " + webEx.Message + "  " + errorResponse.Headers.ToString());
                 }
                 return;
             }

@@ -11,9 +11,9 @@ namespace ProxyService.Authentication
         /// <summary>
         /// Creates an authenticated request for the given url.
         /// </summary>
-        /// <param name="proxy">Contains the HttpWebRequest created from the client.</param>
+        /// <param name="request">Contains the HttpWebRequest created from the client.</param>
         /// <param name="url">The url of the protected web application.</param>
         /// <returns>Returns an authenticated HttpWebResponse for the protected web application.</returns>
-        WebResponse GetTargetResponse(IRequest proxy, string url);
+        WebResponse GetTargetResponse(IRequest request, string url);
     }
 }

@@ -57,17 +57,17 @@ namespace ProxyService.Authentication.OAuth
         public class AccessTokenError
         {
             readonly string _error;
-            readonly string _errorDecription;
+            readonly string _errorDescription;
 
             /// <summary>
             /// Initialize access token from json.
             /// </summary>
             /// <param name="error"></param>
-            /// <param name="errorDecription"></param>
-            public AccessTokenError(string error, string errorDecription)
+            /// <param name="errorDescription"></param>
+            public AccessTokenError(string error, string errorDescription)
             {
                 _error = error;
-                _errorDecription = errorDecription;
+                _errorDescription = errorDescription;
             }
 
             public string Error
@@ -77,7 +77,7 @@ namespace ProxyService.Authentication.OAuth
 
             public string ErrorDescription
             {
-                get { return _errorDecription; }
+                get { return _errorDescription; }
             }
         }
 }

@@ -144,9 +144,9 @@ namespace ProxyService.Authentication.OAuth
             using (var resp = request.GetResponse())
             {
                 requestFactory.TestForValidResponse(resp);
-                using (var rader = new StreamReader(resp.GetResponseStream()))
+                using (var reader = new StreamReader(resp.GetResponseStream()))
                 {
-                    string jsonText = rader.ReadToEnd();
+                    string jsonText = reader.ReadToEnd();
                     return js.Deserialize<AccessToken>(jsonText);
                 }
             }

@@ -14,15 +14,15 @@ namespace ProxyService.Authentication.OAuth
         /// <summary>
         /// Initialize access token from json.
         /// </summary>
-        /// <param name="token"></param>
+        /// <param name="scope"></param>
         /// <param name="expires"></param>
-        /// <param name="refresh"></param>
+        /// <param name="clientId"></param>
         /// <param name="accessToken"></param>
-        public AccessTokenValidation(string token, string expires, string refresh, string type, AccessToken accessToken)
+        public AccessTokenValidation(string scope, string expires, string clientId, string type, AccessToken accessToken)
         {
-            _scope = token;
+            _scope = scope;
             _expire = expires;
-            _clientID = refresh;
+            _clientID = clientId;
             _type = type;
             _accessToken = accessToken;
         }

@@ -39,7 +39,7 @@ namespace ProxyService.Authentication.TokenManagement
             set { username = value; }
         }
 
-        public static SpectrumAuthenticationToken SerialiseSpectrumAuthenticationToken(Stream stream)
+        public static SpectrumAuthenticationToken DeserialiseSpectrumAuthenticationToken(Stream stream)
         {
             return new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(SpectrumAuthenticationToken)).ReadObject(stream) as SpectrumAuthenticationToken;
         }

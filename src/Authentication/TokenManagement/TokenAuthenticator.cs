@@ -238,7 +238,7 @@ namespace ProxyService.Authentication.TokenManagement
             try
             {
                 response = tokenRequest.GetResponse();
-                _spectrumAuthenticationToken = (SpectrumAuthenticationToken.SerialiseSpectrumAuthenticationToken(response.GetResponseStream()));
+                _spectrumAuthenticationToken = (SpectrumAuthenticationToken.DeserialiseSpectrumAuthenticationToken(response.GetResponseStream()));
             }
             catch (WebException wexception)
             {
