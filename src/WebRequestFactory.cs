@@ -14,8 +14,7 @@ namespace ProxyService
         public virtual WebRequest CreateWebRequest(string url)
         {
             var uri = new Uri(url);
-            WebRequest targetRequest = WebRequest.Create(uri);
-            return targetRequest;
+            return WebRequest.Create(uri);
         }
 
         public virtual void TestForValidResponse(WebResponse httpresp)

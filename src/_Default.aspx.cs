@@ -6,10 +6,8 @@ using ProxyService.Authentication;
 using ProxyService.Authentication.Basic;
 using ProxyService.Authentication.OAuth;
 using ProxyService.Authentication.Open;
-using ProxyService;
 using ProxyService.Authentication.TokenManagement;
 using ProxyService.Request;
-using GetRequest = ProxyService.Request.GetRequest;
 
 namespace ProxyService
 {
@@ -45,11 +43,11 @@ namespace ProxyService
 
             WebRequestFactory webRequestFactory = new WebRequestFactory();
             //switch Post, Get etc...
-            if (Request.HttpMethod.ToString().ToUpper().Equals("POST"))
+            if (Request.HttpMethod.ToUpper().Equals("POST"))
             {
                 request = new PostRequest(httpRequest, httpResponse, webRequestFactory);
             }
-            else if (Request.HttpMethod.ToString().ToUpper().Equals("GET"))
+            else if (Request.HttpMethod.ToUpper().Equals("GET"))
             {
                 request = new GetRequest(httpRequest, httpResponse, webRequestFactory);
             }

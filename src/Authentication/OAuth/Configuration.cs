@@ -29,7 +29,7 @@ namespace ProxyService.Authentication.OAuth
 
         public string AuthorizationServerURL
         {
-            get { return this.getProperty("authorization_url", false); ; }
+            get { return this.getProperty("authorization_url", false); }
         }
 
         public string AuthorizationRedirectURL

@@ -99,8 +99,7 @@ namespace ProxyService.Authentication.OAuth
             //if there is a special URL to accompany the logout then perform a redirect...
             if (OAuthConfiguration.LogoutSuccessURL != null)
             {
-                var redirectURL = OAuthConfiguration.LogoutSuccessURL;
-                Response.AddHeader(LOCATION, redirectURL);
+                Response.AddHeader(LOCATION, OAuthConfiguration.LogoutSuccessURL);
                 Response.StatusCode = (int)HttpStatusCode.Redirect;
             }
             //else perform a simple success mark 200
@@ -153,14 +152,12 @@ namespace ProxyService.Authentication.OAuth
             else
             {
                 //Make a server side call to fetch access token that will be used in future requests...
-                var updatedToken = manager.getAccessToken(code);
-                ApplicationScopedTokenCache = updatedToken;
+                ApplicationScopedTokenCache = manager.getAccessToken(code);
             }
             //Login Success URL..
             if (OAuthConfiguration.LoginSuccessURL != null)
             {
-                var redirectURL = OAuthConfiguration.LoginSuccessURL  ;
-                Response.AddHeader(LOCATION, redirectURL);
+                Response.AddHeader(LOCATION, OAuthConfiguration.LoginSuccessURL);
                 Response.StatusCode = (int)HttpStatusCode.Redirect;
             }
             else

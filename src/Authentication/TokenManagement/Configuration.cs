@@ -1,10 +1,5 @@
 using System.Collections.Specialized;
 using System.Configuration;
-using ProxyService.Request;
-using GetRequest = ProxyService.Request.GetRequest;
-using AccessTokenValidation = ProxyService.Authentication.OAuth.AccessTokenValidation;
-using Logger = ProxyService.Logger;
-using WebRequestFactory = ProxyService.WebRequestFactory;
 
 namespace ProxyService.Authentication.TokenManagement
 {

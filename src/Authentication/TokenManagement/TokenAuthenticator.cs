@@ -216,7 +216,7 @@ namespace ProxyService.Authentication.TokenManagement
         /// </summary>
         private void AcquireToken()
         {
-            string serverURL = _configuration.TokenServerURL;
+            string serverURL;
             string serverURI = "security/rest/token/access/session/0";
 
             if (_configuration.TokenServerURL.EndsWith("/"))
@@ -238,7 +238,7 @@ namespace ProxyService.Authentication.TokenManagement
             try
             {
                 response = tokenRequest.GetResponse();
-                _spectrumAuthenticationToken = (SpectrumAuthenticationToken.DeserialiseSpectrumAuthenticationToken(response.GetResponseStream()));
+                _spectrumAuthenticationToken = SpectrumAuthenticationToken.DeserialiseSpectrumAuthenticationToken(response.GetResponseStream());
             }
             catch (WebException wexception)
             {
